@@ -8,13 +8,13 @@ namespace FeminineFigure
         /// <summary>The name the player types and the save keeps.</summary>
         public required string Name { get; init; }
 
-        /// <summary>Each part as a fraction of the game's face; 1 leaves it. Init-only, as Faces shares them.</summary>
+        /// <summary>Each part as a fraction of the game's face; 1 leaves it. Init-only: Faces shares them.</summary>
         public float Jaw { get; init; } = 1f;
         public float Chin { get; init; } = 1f;
         public float Cheeks { get; init; } = 1f;
         public float Nose { get; init; } = 1f;
 
-        /// <summary>A part counts as untouched within 0.0005 of 1, the same tolerance as ArmShape.</summary>
+        /// <summary>A part counts as untouched within 0.0005 of 1, ArmShape's tolerance.</summary>
         public bool IsVanilla => Same(Jaw) && Same(Chin) && Same(Cheeks) && Same(Nose);
 
         private static bool Same(float value) => Mathf.Abs(value - 1f) < 0.0005f;

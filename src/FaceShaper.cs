@@ -7,17 +7,17 @@ namespace FeminineFigure
     /// <summary>Reshapes the face on the body mesh as BodySlimmer left it.</summary>
     internal static class FaceShaper
     {
-        /// <summary>A part of the face in metres about the head joint, upright; Axes is 1 where the factor scales.</summary>
+        /// <summary>A part of the face, in metres about the head joint; Axes is 1 where it scales.</summary>
         private sealed record Region(Func<FaceShape, float> Factor, Vector3 Centre, Vector3 Radius, Vector3 Pivot, Vector3 Axes);
 
-        // The frame is x right, y up, z forward; the joint sits at the skull's base, so the face
-        // lies in front of it and above it, the nose some 0.07 m up and 0.10 m forward.
+        // Upright, x right, y up, z forward; the joint is at the skull's base, so the face lies in
+        // front of and above it, the nose some 0.07 m up and 0.10 m forward.
         private static readonly Region[] Regions =
         {
             // The jaw and cheeks narrow across x about the face's middle.
             new Region(face => face.Jaw, new Vector3(0f, 0f, 0.05f), new Vector3(0.09f, 0.05f, 0.08f), Vector3.zero, new Vector3(1f, 0f, 0f)),
             new Region(face => face.Cheeks, new Vector3(0f, 0.06f, 0.07f), new Vector3(0.08f, 0.035f, 0.06f), Vector3.zero, new Vector3(1f, 0f, 0f)),
-            // The chin and nose shrink toward their root, where they meet the face.
+            // The chin and nose shrink toward their root on the face.
             new Region(face => face.Chin, new Vector3(0f, -0.01f, 0.09f), new Vector3(0.04f, 0.035f, 0.04f), new Vector3(0f, 0.01f, 0.06f), Vector3.one),
             new Region(face => face.Nose, new Vector3(0f, 0.07f, 0.095f), new Vector3(0.025f, 0.035f, 0.035f), new Vector3(0f, 0.08f, 0.075f), Vector3.one),
         };
@@ -31,7 +31,7 @@ namespace FeminineFigure
                 return 0;
             }
             var bindPoses = mesh.bindposes;
-            // As in BodySlimmer, a name past the end of the bind poses does not count.
+            // A name past the last bind pose does not count, as in BodySlimmer.
             var head = boneNames.IndexOf("Head");
             var points = mesh.vertices;
             var weights = mesh.boneWeights;
@@ -45,7 +45,7 @@ namespace FeminineFigure
             for (var i = 0; i < points.Length; i++)
             {
                 var w = weights[i];
-                // Only the vertex's share on the head moves, so the face blends into the neck.
+                // Only the share on the head moves, so the face blends into the neck.
                 var share = On(w.boneIndex0, w.weight0, head) + On(w.boneIndex1, w.weight1, head) +
                             On(w.boneIndex2, w.weight2, head) + On(w.boneIndex3, w.weight3, head);
                 if (share <= 0f)
@@ -68,7 +68,7 @@ namespace FeminineFigure
             if (moved > 0)
             {
                 mesh.vertices = points;
-                // The bounds are recalculated because the vertices moved.
+                // The vertices moved, so the bounds are recalculated.
                 mesh.RecalculateBounds();
             }
             return moved;

@@ -5,10 +5,10 @@ namespace FeminineFigure
     /// <summary>The faces a player can choose, the game's own first.</summary>
     internal static class Faces
     {
-        /// <summary>The game's own face, left as it is.</summary>
+        /// <summary>The game's own face, untouched.</summary>
         internal static readonly FaceShape VanillaFace = new FaceShape { Name = "Vanilla" };
 
-        // Vanilla first, so a player can always step or type back to it; Step walks this order.
+        // Vanilla first, so a player can step or type back to it; Step walks this order.
         private static readonly FaceShape[] All =
         {
             VanillaFace,
@@ -18,7 +18,7 @@ namespace FeminineFigure
             new FaceShape { Name = "Delicate", Jaw = 0.9f, Chin = 0.9f, Cheeks = 0.94f, Nose = 0.86f },
         };
 
-        /// <summary>The names in a fixed order; a new array, so no caller can reorder them.</summary>
+        /// <summary>The names in a fixed order, in a new array no caller can reorder.</summary>
         internal static string[] Names => Array.ConvertAll(All, face => face.Name);
 
         /// <summary>The face with this name in any case; its Name keeps its own spelling.</summary>
@@ -28,7 +28,7 @@ namespace FeminineFigure
             return face != null;
         }
 
-        /// <summary>The face with this name, or the vanilla face for a name it does not know, including null.</summary>
+        /// <summary>The face with this name; the vanilla face for an unknown name or null.</summary>
         internal static FaceShape Find(string name) => TryFind(name, out var face) ? face : VanillaFace;
     }
 }

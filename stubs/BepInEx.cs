@@ -85,8 +85,11 @@ namespace BepInEx.Configuration
             }
         }
 
+        /// <summary>A setting bound before is given back as it is.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            var bound = m_entries.OfType<ConfigEntry<T>>().FirstOrDefault(entry => entry.Section == section && entry.Key == key);
+            if (bound != null) return bound;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
             if (m_read.TryGetValue((section, key), out var text)) entry.Parse(text);
             m_entries.Add(entry);

@@ -15,7 +15,7 @@ namespace FeminineFigure.Tests
 
         private static FeminineFigurePlugin Load()
         {
-            File.Delete(Path.Combine("BepInEx", "config", FeminineFigurePlugin.Guid + ".cfg"));
+            if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
             return Host.Load();
         }
 
