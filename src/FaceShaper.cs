@@ -25,8 +25,7 @@ namespace FeminineFigure
         /// <summary>Writes the face onto the mesh; returns how many vertices moved.</summary>
         internal static int Apply(Mesh mesh, IList<string> boneNames, Quaternion rotation, float metresPerUnit, FaceShape face)
         {
-            // Without a scale the regions cannot be placed.
-            if (face.IsVanilla || metresPerUnit <= 0f)
+            if (face.IsVanilla)
             {
                 return 0;
             }

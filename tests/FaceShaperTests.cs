@@ -12,7 +12,7 @@ namespace FeminineFigure.Tests
             { new Vector3(0.05f, 1.66f, 0.07f), new Vector3(0f, 1.67f, 0.1f), new Vector3(0f, 1.59f, 0.09f), new Vector3(0.05f, 1.66f, 0.07f) };
         private static readonly FaceShape Narrow = new FaceShape { Name = "Narrow", Jaw = 0.9f, Chin = 0.9f, Cheeks = 0.9f, Nose = 0.9f };
 
-        // place puts the points and joints in other units and turns.
+        // place puts points and joints in other units and turns.
         private static Mesh Make(Converter<Vector3, Vector3> place) => new Mesh
         {
             vertices = Array.ConvertAll(Points, place),
@@ -44,7 +44,7 @@ namespace FeminineFigure.Tests
             var after = mesh.vertices;
             Assert.All(Points[..3], (point, i) => Assert.True((after[i] - point).sqrMagnitude > 1e-8f));
             Assert.Equal(Points[3], after[3]);
-            // The cheek narrows; the bounds were recalculated.
+            // The cheek narrows; bounds are recalculated.
             Assert.InRange(after[0].x, 0.04f, 0.049f);
             Assert.Equal(0.05f, mesh.bounds.max.x);
         }
