@@ -176,11 +176,14 @@ namespace Example
             let texts = child.GetComponentsInChildren<TMP_Text>().Where(text => !text.GetComponentInParent<Button>()).ToArray()
             select ((RectTransform)child, texts[0].text, texts[1].text);
 
-        /// <summary>Clicks the left or right arrow of the row with this title.</summary>
-        public static void Click(PlayerCustomizaton screen, string title, bool left)
+        /// <summary>Clicks the left or right arrow of the shown row with this title; false when no such row is shown.</summary>
+        public static bool Click(PlayerCustomizaton screen, string title, bool left)
         {
-            var arrows = Rows(screen).First(row => row.Title == title).Row.GetComponentsInChildren<Button>().OrderBy(button => button.transform.position.x);
+            var row = Rows(screen).FirstOrDefault(shown => shown.Title == title).Row;
+            if (row == null) return false;
+            var arrows = row.GetComponentsInChildren<Button>().OrderBy(button => button.transform.position.x);
             (left ? arrows.First() : arrows.Last()).onClick.Invoke();
+            return true;
         }
 
         /// <summary>Enters a world: the character becomes the local player, owns its shared object, and the start screen closes.</summary>
@@ -223,7 +226,10 @@ namespace Example
             Console.WriteLine("Type < or > to step through the faces on the character screen, play to enter a world, or a console command such as femface or help.");
             for (var line = ""; line != null; line = Console.ReadLine()?.Trim())
             {
-                if (line == "<" || line == ">") Click(screen, "Face", line == "<");
+                if (line == "<" || line == ">")
+                {
+                    if (!screen.gameObject.activeInHierarchy || !Click(screen, "Face", line == "<")) Console.WriteLine("No Face row is shown.");
+                }
                 else if (line == "play") Play(look, screen);
                 else if (line != "") console.RunLine(line);
                 Frame(look, screen);

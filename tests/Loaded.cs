@@ -22,7 +22,7 @@ namespace FeminineFigure.Tests
         /// <summary>A female character in a world on this peer, with no screen open, drawn once.</summary>
         internal static VisEquipment InWorld(string face = null, int model = 1)
         {
-            var plugin = Plugin;
+            _ = Plugin;
             var look = Host.MakeCharacter("Tester", model, 1);
             if (face != null) look.m_playerComponent.m_customData[FaceChoice.SaveKey] = face;
             Host.Play(look, null);
