@@ -1,6 +1,5 @@
 using System.IO;
 using Example;
-using FeminineFigure;
 using Xunit;
 
 // The plug-in's patches and static state last for the process, so the tests run one after another.
