@@ -141,13 +141,6 @@ namespace UnityEngine
 
         // There is no GPU to upload to: what SetPixels wrote is already what is drawn.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-
-        protected override Object Copy()
-        {
-            var copy = (Texture2D)base.Copy();
-            copy.m_pixels = (Color[])m_pixels.Clone();
-            return copy;
-        }
     }
 
     public class RenderTexture : Texture
