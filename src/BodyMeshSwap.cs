@@ -13,16 +13,16 @@ namespace FeminineFigure
         // The female model among the player models.
         private const int ModelIndex = 1;
 
+        private static bool _enabled;
+        private static bool _softerPaint;
+        private static ArmShape _body = new ArmShape();
         /// <summary>
         /// Once set by any exception in the prefix, no mesh or skin is swapped again this session,
         /// but the game's own update still runs.
         /// </summary>
-        private static bool _enabled;
-        private static bool _softerPaint;
-        private static ArmShape _body = new ArmShape();
         private static bool _broken;
 
-        private static readonly int MainTex = UnityEngine.Shader.PropertyToID("_MainTex");
+        private static readonly int MainTex = Shader.PropertyToID("_MainTex");
 
         // Keyed by reference: the vanilla assets and the copies made from them.
         private static readonly Dictionary<Mesh, Entry> ByVanilla = new Dictionary<Mesh, Entry>();
