@@ -11,7 +11,7 @@ namespace FeminineFigure
     internal static class BodyMeshSwap
     {
         // The female model among the player models.
-        private const int ModelIndex = 1;
+        internal const int ModelIndex = 1;
 
         private static bool _enabled;
         private static bool _softerPaint;

@@ -129,7 +129,7 @@ namespace FeminineFigure
             player.m_customData[SaveKey] = face.Name;
             FeminineFigurePlugin.Log.LogInfo($"{player.GetPlayerName()} was given the {face.Name} face.");
             // Model 1 is the same index that BodyMeshSwap reshapes.
-            var note = player.GetPlayerModel() == 1 ? "" : " This character has the male body, which this mod does not change, but the choice is kept.";
+            var note = player.GetPlayerModel() == BodyMeshSwap.ModelIndex ? "" : " This character has the male body, which this mod does not change, but the choice is kept.";
             return $"{player.GetPlayerName()} now has the {face.Name} face. It is saved with the character." + note;
         }
     }

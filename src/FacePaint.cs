@@ -37,15 +37,15 @@ namespace FeminineFigure
                     float alpha = c.a;
                     // The strongest overlapping patch wins rather than their sum, so an overlap
                     // never lifts more than 0.8 times the shadows weight.
-                    float ms =
+                    float lift =
                         Mathf.Max(0.6f * Patch(u, v, 97f, 42.5f, 15f, 6f),
                         Mathf.Max(0.5f * Patch(u, v, 99f, 27.5f, 27f, 5.5f),
                         Mathf.Max(0.45f * Patch(u, v, 96.5f, 60.5f, 22f, 5f),
                         0.35f * Patch(u, v, 97f, 50f, 5f, 2.5f))));
-                    ms = Mathf.Max(ms, 0.8f * Patch(u, v, 97f, 60f, 10f, 5.5f));
+                    lift = Mathf.Max(lift, 0.8f * Patch(u, v, 97f, 60f, 10f, 5.5f));
                     // Only pixels darker than the skin are lifted, so highlights are not dulled.
                     // Color.Lerp clamps its weight, so a shadows weight above 1.25 adds nothing.
-                    if (ms > 0f && Light(c) < skinLight) c = Color.Lerp(c, skin, ms * shadows);
+                    if (lift > 0f && Light(c) < skinLight) c = Color.Lerp(c, skin, lift * shadows);
                     c = Color.Lerp(c, lip, 0.4f * lips * Patch(u, v, 95.5f, 21f, 10.5f, 4.5f));
                     float cheek = Mathf.Max(Patch(u, v, 88.5f, 49.5f, 5.5f, 4f), Patch(u, v, 105.5f, 49.5f, 5.5f, 4f));
                     c = Color.Lerp(c, blushColour, 0.22f * blush * cheek);

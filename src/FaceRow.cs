@@ -67,7 +67,7 @@ namespace FeminineFigure
                 Player player = PlayerOf(__instance);
                 // The row is shown only when the mod is enabled and the player's model is 1. On
                 // any other model it is hidden, and the arrows do nothing.
-                bool female = Enabled && player != null && player.GetPlayerModel() == 1;
+                bool female = Enabled && player != null && player.GetPlayerModel() == BodyMeshSwap.ModelIndex;
                 if (row.Panel.activeSelf != female) row.Panel.SetActive(female);
 
                 RectTransform beard = __instance.m_beardPanel;
@@ -160,7 +160,7 @@ namespace FeminineFigure
                 if (!previous || !next)
                 {
                     // Failing that, the leftmost and rightmost buttons of the row.
-                    if (buttons.Length >= 2) { Button[] by = buttons.OrderBy(button => button.transform.position.x).ToArray(); previous = by[0]; next = by[by.Length - 1]; }
+                    if (buttons.Length >= 2) { Button[] leftToRight = buttons.OrderBy(button => button.transform.position.x).ToArray(); previous = leftToRight[0]; next = leftToRight[leftToRight.Length - 1]; }
                 }
                 if (!previous || !next) throw new InvalidOperationException("the beard row has no pair of arrow buttons");
 
@@ -402,7 +402,7 @@ namespace FeminineFigure
         private static void Turn(PlayerCustomizaton screen, int direction)
         {
             Player player = PlayerOf(screen);
-            if (player == null || player.GetPlayerModel() != 1) return;
+            if (player == null || player.GetPlayerModel() != BodyMeshSwap.ModelIndex) return;
             string name = FaceChoice.Step(player, direction);
             FeminineFigurePlugin.Log.LogDebug("Character screen: face set to " + name + ".");
         }
