@@ -17,7 +17,7 @@ namespace FeminineFigure
         /// </summary>
         public bool IsVanilla => Same(UpperArm) && Same(Forearm) && Same(Hand) && Same(Neck);
 
-        private static bool Same(float value) => Mathf.Abs(value - 1f) < 0.0005f;
+        internal static bool Same(float value) => Mathf.Abs(value - 1f) < 0.0005f;
         /// <summary>
         /// The neck is only written when it differs from 1.
         /// </summary>

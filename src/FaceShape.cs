@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace FeminineFigure
 {
     /// <summary>How much each part of a face is scaled, as ArmShape holds the body's widths.</summary>
@@ -14,9 +12,7 @@ namespace FeminineFigure
         public float Cheeks { get; init; } = 1f;
         public float Nose { get; init; } = 1f;
 
-        /// <summary>A part counts as untouched within 0.0005 of 1, ArmShape's tolerance.</summary>
-        public bool IsVanilla => Same(Jaw) && Same(Chin) && Same(Cheeks) && Same(Nose);
-
-        private static bool Same(float value) => Mathf.Abs(value - 1f) < 0.0005f;
+        /// <summary>A part counts as untouched by ArmShape's own tolerance.</summary>
+        public bool IsVanilla => ArmShape.Same(Jaw) && ArmShape.Same(Chin) && ArmShape.Same(Cheeks) && ArmShape.Same(Nose);
     }
 }
